@@ -1,0 +1,26 @@
+using System;
+
+namespace AldaNix
+{
+    /// <summary>
+    /// The mute flag of one level channel. Channel is 0-based.
+    /// </summary>
+    internal class Mute
+    {
+        #region Private backing attributes
+        internal Mute(int channel)
+        {
+            Channel = channel;
+        }
+
+        #endregion
+
+        internal int Channel { get; private set; }
+        internal bool IsMuted { get; set; }
+
+        /// <summary>
+        /// An empty string means no subscriber.
+        /// </summary>
+        internal String SubscribeIndex { get; set; } = "";
+    }
+}
