@@ -58,9 +58,7 @@ namespace AldaNix
                     // returning without a reply avoids a second response.
                     if (channel == 0)
                         return;
-                    // The bool is concatenated as "True" or "False" without lowercasing, unlike
-                    // the reply from Toggle.
-                    await Emulator.Reply("+OK \"value\":" + States[channel - 1].IsSet + "\r\n");
+                    await Emulator.Reply("+OK \"value\":" + States[channel - 1].IsSet.ToString().ToLower() + "\r\n");
                     break;
                 }
                 case "label":

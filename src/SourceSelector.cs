@@ -414,7 +414,6 @@ internal class SourceSelector
         // Unsubscribing stores the empty string, which the Set and Toggle paths read as "no
         // subscription".
         var index = "";
-        var channel = Functions.GetChannel(RouterInputs, Emulator, tokens);
         switch (tokens[2])
         {
             case "sourceSelection":
@@ -438,18 +437,9 @@ internal class SourceSelector
                 await Emulator.Reply($"+OK\r\n");
                 break;
             case "outputMute":
-            {
-                // outputMute is refused unless a valid channel token is present, unlike
-                // outputLevel and sourceSelection.
-                if (channel == 0)
-                {
-                    return;
-                }
-
                 OutputMute.SubscribeIndex = index;
                 await Emulator.Reply($"+OK\r\n");
                 break;
-            }
         }
     }
 
