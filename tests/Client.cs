@@ -5,19 +5,27 @@ namespace AldaNix.Tests;
 
 /// <summary>
 /// Does a controlling client's part: writes a configuration, creates the emulator from it, sends
-/// command lines and waits for the replies raised through DataReceived.
+/// command lines and waits for the replies raised through DataReceived. Status and connection
+/// events are written into the same transcript, in brackets.
 /// </summary>
 internal sealed class Client
 {
     private readonly StringBuilder _received = new();
 
-    public Client(string json)
+    public Client(string json = JobTests.Config)
     {
         var path = Path.GetTempFileName();
         File.WriteAllText(path, json);
         Emulator = new TesiraEmulator(path);
         Emulator.SetMessageDelay(0);
-        Emulator.DataReceived += (_, e) => { lock (_received) _received.Append(e.Data); };
+        Emulator.DataReceived += (_, e) => Record(e.Data);
+        Emulator.StatusChanged += (_, e) => Record($"[{e.Status}]");
+        Emulator.ConnectionChanged += (_, e) => Record($"[connected {e.IsConnected}]");
+    }
+
+    private void Record(string text)
+    {
+        lock (_received) _received.Append(text);
     }
 
     public TesiraEmulator Emulator { get; }
