@@ -1,5 +1,4 @@
 using System.Text;
-using AldaNix;
 
 namespace AldaNix.Tests;
 
@@ -12,10 +11,10 @@ internal sealed class Client
 {
     private readonly StringBuilder _received = new();
 
-    public Client(string json = JobTests.Config)
+    public Client()
     {
         var path = Path.GetTempFileName();
-        File.WriteAllText(path, json);
+        File.WriteAllText(path, JobTests.Config);
         Emulator = new TesiraEmulator(path);
         Emulator.SetMessageDelay(0);
         Emulator.DataReceived += (_, e) => Record(e.Data);
@@ -36,23 +35,22 @@ internal sealed class Client
     }
 
     /// <summary>
-    /// Sends one command line and returns what arrives after it, once each expected text is there.
+    /// Sends one command line and returns what arrives after it, once the expected text is there.
     /// </summary>
-    public string Ask(string line, params string[] expected)
+    public string Ask(string line, string expected)
     {
         var start = Received.Length;
         Emulator.Send(line + "\n");
         return WaitFor(start, expected);
     }
 
-    public string WaitFor(int start, params string[] expected)
+    public string WaitFor(int start, string expected)
     {
         var deadline = DateTime.UtcNow.AddSeconds(10);
         string text;
-        while (!expected.All((text = Received[start..]).Contains) && DateTime.UtcNow < deadline)
+        while (!(text = Received[start..]).Contains(expected) && DateTime.UtcNow < deadline)
             Thread.Sleep(10);
-        foreach (var e in expected)
-            Assert.Contains(e, text);
+        Assert.Contains(expected, text);
         return text;
     }
 }
