@@ -63,7 +63,7 @@ public class TesiraEmulator : IDorrorelCommunication
 
     public string ErrorMessage { get; }
     public bool IsConnected { get; private set; }
-    public StatusCodes Status { get; }
+    public StatusCodes Status { get; private set; }
 
     /// <summary>
     /// Reproduces the device's login sequence in order: Waiting status, login banner, Connected
@@ -73,9 +73,11 @@ public class TesiraEmulator : IDorrorelCommunication
     private async Task ConnectionTasks()
     {
         _classLogger.Debug("Changing Status Code to Waiting. Thread: {Thread}", Thread.CurrentThread.ManagedThreadId);
+        Status = StatusCodes.Waiting;
         StatusChanged?.Invoke(this, new StatusChangedArgs {Status = StatusCodes.Waiting});
         await Reply("Last login: Wed May 17 16:18:50 2023 from 192.168.0.135\r\r\n");
         _classLogger.Debug("Changing Status Code to Connected. Thread: {Thread}", Thread.CurrentThread.ManagedThreadId);
+        Status = StatusCodes.Connected;
         StatusChanged?.Invoke(this, new StatusChangedArgs {Status = StatusCodes.Connected});
         _classLogger.Debug("Changing Connection Changed to true. Thread: {Thread}", Thread.CurrentThread.ManagedThreadId);
         IsConnected = true;
@@ -142,7 +144,9 @@ public class TesiraEmulator : IDorrorelCommunication
         Task.Run(() =>
         {
             _classLogger.Debug("Disconnecting Emulator");
+            Status = StatusCodes.Closing;
             StatusChanged?.Invoke(this, new StatusChangedArgs {Status = StatusCodes.Closing});
+            Status = StatusCodes.Closed;
             StatusChanged?.Invoke(this, new StatusChangedArgs {Status = StatusCodes.Closed});
             IsConnected = false;
             ConnectionChanged?.Invoke(this, new ConnectionChangedArgs {IsConnected = IsConnected});

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text;
+using Dorrorel_Core.Communication;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -58,6 +59,7 @@ public class JobTests
         Assert.Equal("[Waiting]Last login: Wed May 17 16:18:50 2023 from 192.168.0.135\r\r\n[Connected][connected True]" +
                      "\r\n\r\nWelcome to the Tesira Text Protocol Server...\r\n", text);
         Assert.True(client.Emulator.IsConnected);
+        Assert.Equal(StatusCodes.Connected, client.Emulator.Status);
     }
 
     [Fact]
@@ -72,6 +74,7 @@ public class JobTests
 
         client.WaitFor(start, "[Closing][Closed][connected False]");
         Assert.False(client.Emulator.IsConnected);
+        Assert.Equal(StatusCodes.Closed, client.Emulator.Status);
     }
 
     [Fact]
