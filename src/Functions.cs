@@ -6,9 +6,8 @@ using System.Threading.Tasks;
 namespace AldaNix
 {
     /// <summary>
-    /// Token parsers shared by the command handlers. On bad input they queue an error reply with a
-    /// fire-and-forget Task.Run, without awaiting it, so the order relative to other replies is not
-    /// guaranteed.
+    /// Token parsers shared by the command handlers. On bad input they send an error reply and wait
+    /// for it, so it comes before any later reply.
     /// </summary>
     internal static class Functions
     {
@@ -27,14 +26,14 @@ namespace AldaNix
             if (Channel == 0)
             {
                 // There is no return here, so 0 falls through to the range check and a second
-                // error is queued. For example, a missing channel gives "not enough parameters"
+                // error is sent. For example, a missing channel gives "not enough parameters"
                 // plus "received:0".
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied"); });
+                tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
             // Valid channels are 1..channels, and anything else returns 0 as the failure signal.
             if (Channel < 0 || Channel > channels)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + channels + " received:" + Channel); });
+                tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + channels + " received:" + Channel).Wait();
                 return 0;
             }
 
@@ -55,13 +54,13 @@ namespace AldaNix
             int RouterInput = (tokens.Count > 4 ? int.TryParse(tokens[4], out int temp) ? temp : -2 : -2);
             if (RouterInput == -2)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied"); });
+                tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
             // The out-of-range value is still returned. The caller must decide whether to reject
             // it.
             if (RouterInput < -1 || RouterInput > routerInputs)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + routerInputs + " received:" + RouterInput); });
+                tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + routerInputs + " received:" + RouterInput).Wait();
             }
             return RouterInput;
         }
@@ -88,15 +87,15 @@ namespace AldaNix
         internal static int GetOutput(RouterOutput[] routerOutputs, TesiraEmulator tesiraEmulator, IReadOnlyList<string> tokens)
         {
             // -1 marks a missing or unparsable output. It also fails the 1..Length check, so two
-            // errors are queued.
+            // errors are sent.
             int RouterOutput = (tokens.Count > 3 ? int.TryParse(tokens[3], out int temp) ? temp : -1 : -1);
             if (RouterOutput == -1)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied"); });
+                tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
             if (RouterOutput < 1 || RouterOutput > routerOutputs.Length)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + routerOutputs.Length + " received:" + RouterOutput); });
+                tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + routerOutputs.Length + " received:" + RouterOutput).Wait();
             }
 
             return RouterOutput;
@@ -114,7 +113,7 @@ namespace AldaNix
             var OutputState = (tokens.Count >= 4 ? tokens[3] : "err");
             if (tokens.Count < 4)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied"); });
+                tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
             return OutputState;
         }
@@ -132,11 +131,11 @@ namespace AldaNix
             var value = tokens.Count > 3 ? decimal.TryParse(tokens[3], out var temp) ? temp : -999 : -998;
             if (value == -999)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR Parse error at 16: could not parse value"); });
+                tesiraEmulator.Reply("-ERR Parse error at 16: could not parse value").Wait();
             }
             if (value == -998)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied"); });
+                tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
 
             return value;
@@ -155,7 +154,7 @@ namespace AldaNix
             var OutputState = (tokens.Count >= 5 ? tokens[4] : "err");
             if (tokens.Count < 5)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied"); });
+                tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
             return OutputState;
         }
@@ -172,11 +171,11 @@ namespace AldaNix
             var value = tokens.Count > 4 ? decimal.TryParse(tokens[4], out var temp) ? temp : -999 : -998;
             if (value == -999)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR Parse error at 16: could not parse value"); });
+                tesiraEmulator.Reply("-ERR Parse error at 16: could not parse value").Wait();
             }
             if (value == -998)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied"); });
+                tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
 
             return value;
@@ -195,11 +194,11 @@ namespace AldaNix
             int routerInput = (tokens.Count > 3 ? int.TryParse(tokens[3], out var temp) ? temp : -2 : -2);
             if (routerInput == -2)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied"); });
+                tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
             if (routerInput < -1 || routerInput > routerInputs)
             {
-                Task.Run(async () => { await tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + routerInputs + " received:" + routerInput); });
+                tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + routerInputs + " received:" + routerInput).Wait();
             }
 
             return routerInput;

@@ -54,7 +54,7 @@ namespace AldaNix
             {
                 case "state":
                 {
-                    // GetChannel returns 0 after it has already queued an error reply, so
+                    // GetChannel returns 0 after it has already sent an error reply, so
                     // returning without a reply avoids a second response.
                     if (channel == 0)
                         return;

@@ -57,7 +57,7 @@ namespace AldaNix
                     break;
 
                 case "input":
-                    // GetOutput queues its own error reply, so an out-of-range output only needs
+                    // GetOutput sends its own error reply, so an out-of-range output only needs
                     // to be ignored here.
                     int output = Functions.GetOutput(RouterOutputs, Emulator, tokens);
                     if (output < 1 || output > RouterOutputs.Length)
@@ -98,7 +98,7 @@ namespace AldaNix
                 return; //bail out without reply
             var tokena = tokens[2];
             // Both indices are parsed before the attribute is known, so any set with bad indices
-            // queues error replies, even when the attribute is not "input".
+            // sends error replies, even when the attribute is not "input".
             var input = Functions.GetInput(RouterInputs, Emulator, tokens);
             var output = Functions.GetOutput(RouterOutputs, Emulator, tokens);
 
@@ -107,7 +107,7 @@ namespace AldaNix
                 case "input":
                     // Input -2 marks a missing or unparsable token. Other out-of-range inputs,
                     // such as -1 or values above the count, are still stored after GetInput has
-                    // queued its error.
+                    // sent its error.
                     if (output < 1 || output > RouterOutputs.Length || input == -2) return;
                     RouterOutputs[output - 1].SelectedInput = input;
                     await Emulator.Reply("+OK\r\n");

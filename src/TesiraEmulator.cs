@@ -33,6 +33,12 @@ public class TesiraEmulator : IDorrorelCommunication
     private int _messageDelay = 5;
     private int _messageSize = 1024;
 
+    /// <summary>
+    /// _sending ends when the last command sent has been handled; each new command waits for it.
+    /// </summary>
+    private Task _sending = Task.CompletedTask;
+    private readonly object _sendLock = new();
+
     public TesiraEmulator(string filename)
     {
         _tesiraProject = new TesiraProject(filename, this);
@@ -155,7 +161,7 @@ public class TesiraEmulator : IDorrorelCommunication
 
     public void Send(string msg)
     {
-        Task.Run(async () =>
+        lock (_sendLock) _sending = _sending.ContinueWith(async _ =>
         {
             _classLogger.Debug("Receive Message: [{Message}]:{Length}",
                 TextFunctions.ByteArrayToMixAscii(Encoding.GetEncoding("ISO-8859-1").GetBytes(msg)), msg.Length);
@@ -191,7 +197,7 @@ public class TesiraEmulator : IDorrorelCommunication
                     await state.Parse(tokens);
                     break;
             }
-        });
+        }, TaskScheduler.Default).Unwrap();
     }
 
     /// <summary>

@@ -209,6 +209,12 @@ public class JobTests
         client.Emulator.Send("SESSION set colour blue\n");
         client.Ask("Level1 get numChannels", "+OK \"value\":2\r\n");
         Assert.Equal("+OK \"value\":2\r\n", client.Received[start..]);
+        // An error reply comes before the reply to the command sent after it.
+        start = client.Received.Length;
+        client.Emulator.Send("Level1 get level 3\n");
+        client.Emulator.Send("Level1 get numChannels\n");
+        Assert.Equal("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:2 received:3+OK \"value\":2\r\n",
+            client.WaitFor(start, "+OK \"value\":2\r\n"));
     }
 
     [Fact]
@@ -228,6 +234,19 @@ public class JobTests
 
         Assert.Equal("+OK \"value\":\"Café\"\r\n", client.Ask("Level1 get label 1", "\"Café\"\r\n"));
         Assert.Equal(["+OK\r\n", "+OK \"", "value", "\":\"Ca", "fé\"\r\n"], chunks);
+
+        // Commands sent together are handled one at a time, in the order sent.
+        client.Emulator.SetMessageSize(1024);
+        client.Emulator.SetMessageDelay(5);
+        start = client.Received.Length;
+        var expected = new StringBuilder();
+        for (var i = 1; i <= 20; i++)
+        {
+            client.Emulator.Send($"Level1 set level 1 -{i}\n");
+            client.Emulator.Send("Level1 get level 1\n");
+            expected.Append($"+OK\r\n+OK \"value\":-{i}\r\n");
+        }
+        Assert.Equal(expected.ToString(), client.WaitFor(start, "-20\r\n"));
     }
 
     [Fact]
