@@ -35,9 +35,11 @@ public class TesiraEmulator : IDorrorelCommunication
 
     /// <summary>
     /// _sending ends when the last command sent has been handled; each new command waits for it.
+    /// _connecting is cancelled by Disconnect, so a pending welcome line is not sent.
     /// </summary>
     private Task _sending = Task.CompletedTask;
     private readonly object _sendLock = new();
+    private CancellationTokenSource _connecting = new();
 
     public TesiraEmulator(string filename)
     {
@@ -90,7 +92,7 @@ public class TesiraEmulator : IDorrorelCommunication
         ConnectionChanged?.Invoke(this, new ConnectionChangedArgs {IsConnected = IsConnected});
         await Reply("\r\n");
         await Reply("\r\n");
-        await Task.Delay(TimeSpan.FromMilliseconds(3000));
+        await Task.Delay(TimeSpan.FromMilliseconds(3000), _connecting.Token);
         _classLogger.Debug("Sending Welcome Message: Thread:{Thread}", Thread.CurrentThread.ManagedThreadId);
 
         await Reply("Welcome to the Tesira Text Protocol Server...\r\n");
@@ -139,6 +141,7 @@ public class TesiraEmulator : IDorrorelCommunication
 
     public void Connect()
     {
+        _connecting = new CancellationTokenSource();
         Task.Run(async () =>
         {
             await ConnectionTasks();
@@ -147,6 +150,7 @@ public class TesiraEmulator : IDorrorelCommunication
 
     public void Disconnect()
     {
+        _connecting.Cancel();
         Task.Run(() =>
         {
             _classLogger.Debug("Disconnecting Emulator");
