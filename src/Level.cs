@@ -54,9 +54,9 @@ namespace AldaNix
             if (tokens.Count < 3)
                 return; //bail out without reply
 
-            var tokena = tokens[2];
+            var attribute = tokens[2];
             int channel;
-            switch (tokena)
+            switch (attribute)
             {
                 // numChannels needs no channel token, so it is answered before any channel
                 // parsing.
@@ -134,11 +134,11 @@ namespace AldaNix
             // Every set form needs the channel at tokens[3] and the value at tokens[4].
             if (tokens.Count < 4)
                 return; //bail out without reply
-            var tokena = tokens[2];
+            var attribute = tokens[2];
             int channel = Functions.GetChannel(Channels, Emulator, tokens);
             decimal value;
 
-            switch (tokena)
+            switch (attribute)
             {
                 case "maxLevel":
                     if (channel == 0)
@@ -221,11 +221,11 @@ namespace AldaNix
             // though tokens[5] is never read.
             if (tokens.Count < 6)
                 return; //bail out without reply
-            var tokena = tokens[2];
+            var attribute = tokens[2];
             var channel = Functions.GetChannel( Channels, Emulator, tokens);
             var index = tokens[4];
 
-            switch (tokena)
+            switch (attribute)
             {
                 case "level":
                     if (channel == 0)
@@ -279,9 +279,9 @@ namespace AldaNix
             // Unsubscribing clears the token with "", which the publish checks treat as "none".
             if (tokens.Count < 5)
                 return; //bail out without reply
-            var tokena = tokens[2];
+            var attribute = tokens[2];
             var channel = Functions.GetChannel(Channels, Emulator, tokens);
-            switch (tokena)
+            switch (attribute)
             {
                 case "level":
                     if (channel == 0)

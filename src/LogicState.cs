@@ -46,11 +46,11 @@ namespace AldaNix
         {
             if (tokens.Count < 3)
                 return; //bail out without reply
-            var tokena = tokens[2];
+            var attribute = tokens[2];
             // The channel is parsed before the attribute is checked, so an unknown attribute can
             // still trigger a channel error reply.
             var channel = Functions.GetChannel(Channels, Emulator, tokens);
-            switch (tokena)
+            switch (attribute)
             {
                 case "state":
                 {
@@ -135,10 +135,10 @@ namespace AldaNix
         {
             if (tokens.Count < 3)
                 return; //bail out without reply
-            var tokena = tokens[2];
+            var attribute = tokens[2];
             var channel = Functions.GetChannel(Channels, Emulator, tokens);
 
-            switch (tokena)
+            switch (attribute)
             {
                 case "label":
                 {

@@ -44,8 +44,8 @@ namespace AldaNix
         {
             if (tokens.Count < 3)
                 return; //bail out without reply
-            string tokena = tokens[2];
-            switch (tokena)
+            string attribute = tokens[2];
+            switch (attribute)
             {
                 case "numInputs":
                     await Emulator.Reply("+OK \"value\":" + RouterInputs + "\r\n");
@@ -96,13 +96,13 @@ namespace AldaNix
         {
             if (tokens.Count < 3)
                 return; //bail out without reply
-            var tokena = tokens[2];
+            var attribute = tokens[2];
             // Both indices are parsed before the attribute is known, so any set with bad indices
             // sends error replies, even when the attribute is not "input".
             var input = Functions.GetInput(RouterInputs, Emulator, tokens);
             var output = Functions.GetOutput(RouterOutputs, Emulator, tokens);
 
-            switch (tokena)
+            switch (attribute)
             {
                 case "input":
                     // Input -2 marks a missing or unparsable token. Other out-of-range inputs,

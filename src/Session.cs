@@ -76,9 +76,9 @@ namespace AldaNix
             // attribute gets no reply.
             if (tokens.Count < 3)
                 return; //bail out without reply
-            string tokena = tokens[2].ToLower();
+            string attribute = tokens[2].ToLower();
 
-            switch (tokena)
+            switch (attribute)
             {
                 case "verbose":
                 {
