@@ -22,8 +22,8 @@ namespace AldaNix
         {
             // The channel is read from tokens[3]. Both a missing token and non-numeric text become
             // 0.
-            int Channel = (tokens.Count > 3 ? int.TryParse(tokens[3], out int temp) ? temp : 0 : 0);
-            if (Channel == 0)
+            int channel = (tokens.Count > 3 ? int.TryParse(tokens[3], out int temp) ? temp : 0 : 0);
+            if (channel == 0)
             {
                 // There is no return here, so 0 falls through to the range check and a second
                 // error is sent. For example, a missing channel gives "not enough parameters"
@@ -31,13 +31,13 @@ namespace AldaNix
                 tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
             // Valid channels are 1..channels, and anything else returns 0 as the failure signal.
-            if (Channel < 0 || Channel > channels)
+            if (channel < 0 || channel > channels)
             {
-                tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + channels + " received:" + Channel).Wait();
+                tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + channels + " received:" + channel).Wait();
                 return 0;
             }
 
-            return Channel;
+            return channel;
         }
 
         /// <summary>
@@ -51,18 +51,18 @@ namespace AldaNix
         {
             // The input is read from tokens[4]. -2 marks a missing or unparsable token, and -1
             // passes the range check.
-            int RouterInput = (tokens.Count > 4 ? int.TryParse(tokens[4], out int temp) ? temp : -2 : -2);
-            if (RouterInput == -2)
+            int routerInput = (tokens.Count > 4 ? int.TryParse(tokens[4], out int temp) ? temp : -2 : -2);
+            if (routerInput == -2)
             {
                 tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
             // The out-of-range value is still returned. The caller must decide whether to reject
             // it.
-            if (RouterInput < -1 || RouterInput > routerInputs)
+            if (routerInput < -1 || routerInput > routerInputs)
             {
-                tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + routerInputs + " received:" + RouterInput).Wait();
+                tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + routerInputs + " received:" + routerInput).Wait();
             }
-            return RouterInput;
+            return routerInput;
         }
 
 
@@ -88,17 +88,17 @@ namespace AldaNix
         {
             // -1 marks a missing or unparsable output. It also fails the 1..Length check, so two
             // errors are sent.
-            int RouterOutput = (tokens.Count > 3 ? int.TryParse(tokens[3], out int temp) ? temp : -1 : -1);
-            if (RouterOutput == -1)
+            int routerOutput = (tokens.Count > 3 ? int.TryParse(tokens[3], out int temp) ? temp : -1 : -1);
+            if (routerOutput == -1)
             {
                 tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
-            if (RouterOutput < 1 || RouterOutput > routerOutputs.Length)
+            if (routerOutput < 1 || routerOutput > routerOutputs.Length)
             {
-                tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + routerOutputs.Length + " received:" + RouterOutput).Wait();
+                tesiraEmulator.Reply("-ERR INVALID_PARAMETER Index out of range:channelIndex min:1 max:" + routerOutputs.Length + " received:" + routerOutput).Wait();
             }
 
-            return RouterOutput;
+            return routerOutput;
         }
 
         /// <summary>
@@ -110,12 +110,12 @@ namespace AldaNix
         internal static string GetOutputState(TesiraEmulator tesiraEmulator, IReadOnlyList<string> tokens)
         {
             // "err" is the failure signal, and the check here is on tokens[3].
-            var OutputState = (tokens.Count >= 4 ? tokens[3] : "err");
+            var outputState = (tokens.Count >= 4 ? tokens[3] : "err");
             if (tokens.Count < 4)
             {
                 tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
-            return OutputState;
+            return outputState;
         }
 
         /// <summary>
@@ -151,12 +151,12 @@ namespace AldaNix
         {
             // The state is read from tokens[4]. The text is returned unvalidated, so the caller
             // decides what counts as true.
-            var OutputState = (tokens.Count >= 5 ? tokens[4] : "err");
+            var state = (tokens.Count >= 5 ? tokens[4] : "err");
             if (tokens.Count < 5)
             {
                 tesiraEmulator.Reply("-ERR Parse error at 22: not enough parameters supplied").Wait();
             }
-            return OutputState;
+            return state;
         }
 
         /// <summary>

@@ -146,8 +146,7 @@ namespace AldaNix
                         return;
                     // An absent label token gives "", which is stored as it is. Level rejects an
                     // empty label instead.
-                    var Label = Functions.GetLabel(tokens);
-                    States[channel - 1].Label = Label;
+                    States[channel - 1].Label = Functions.GetLabel(tokens);
                     await Emulator.Reply("+OK\r\n");
                     break;
                 }
