@@ -1,5 +1,3 @@
-using AldaNix;
-
 // ReSharper disable InconsistentNaming
 namespace AldaNix;
 
@@ -176,7 +174,7 @@ internal class SourceSelector
                 }
 
                 Labels[channel - 1] = label;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 break;
             }
             case "outputMaxLevel":
@@ -190,7 +188,7 @@ internal class SourceSelector
                 }
 
                 OutputGain.Max = value;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 break;
             }
             case "outputMinLevel":
@@ -202,7 +200,7 @@ internal class SourceSelector
                 }
 
                 OutputGain.Min = value;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 break;
             }
             case "outputLevel":
@@ -214,7 +212,7 @@ internal class SourceSelector
                 }
 
                 OutputGain.Value = value;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 // An empty SubscribeIndex means no subscription. When one is set, the "+OK"
                 // acknowledgement goes out first and the publish update follows it.
                 if (OutputGain.SubscribeIndex != "")
@@ -233,7 +231,7 @@ internal class SourceSelector
                 }
 
                 OutputMute.IsMuted = value == "true";
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 if (OutputMute.SubscribeIndex != "")
                 {
                     await Emulator.Reply(
@@ -259,7 +257,7 @@ internal class SourceSelector
                 }
 
                 InputGains[channel - 1].Max = value;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 break;
             }
             case "sourceMinLevel":
@@ -277,7 +275,7 @@ internal class SourceSelector
                 }
 
                 InputGains[channel - 1].Min = value;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 break;
             }
             case "sourceLevel":
@@ -295,7 +293,7 @@ internal class SourceSelector
                 }
 
                 InputGains[channelLevel - 1].Value = value;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 if (InputGains[channelLevel - 1].SubscribeIndex != "")
                 {
                     await Emulator.Reply(
@@ -315,7 +313,7 @@ internal class SourceSelector
                 }
 
                 RouterOutput.SelectedInput = selection;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 if (RouterOutput.SubscribeIndex != "")
                 {
                     await Emulator.Reply(
@@ -345,7 +343,7 @@ internal class SourceSelector
             {
                 index = tokens[3];
                 RouterOutput.SubscribeIndex = index;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 await Emulator.Reply($"! \"publishToken\":\"{index}\" \"value\":{RouterOutput.SelectedInput}\r\n");
                 break;
             }
@@ -359,7 +357,7 @@ internal class SourceSelector
 
                 index = tokens[4];
                 InputGains[channelLevel - 1].SubscribeIndex = index;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 await Emulator.Reply($"! \"publishToken\":\"{index}\" \"value\":{InputGains[channelLevel - 1].Value}\r\n");
                 break;
             }
@@ -367,7 +365,7 @@ internal class SourceSelector
             {
                 index = tokens[3];
                 OutputGain.SubscribeIndex = index;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 await Emulator.Reply($"! \"publishToken\":\"{index}\" \"value\":{OutputGain.Value}\r\n");
                 break;
             }
@@ -375,7 +373,7 @@ internal class SourceSelector
             {
                 index = tokens[3];
                 OutputMute.SubscribeIndex = index;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 await Emulator.Reply($"! \"publishToken\":\"{index}\" \"value\":{OutputMute.IsMuted.ToString().ToLower()}\r\n");
                 break;
             }
@@ -393,7 +391,7 @@ internal class SourceSelector
         {
             case "outputMute":
                 OutputMute.IsMuted = !OutputMute.IsMuted;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 if (OutputMute.SubscribeIndex != "")
                 {
                     await Emulator.Reply(
@@ -418,7 +416,7 @@ internal class SourceSelector
         {
             case "sourceSelection":
                 RouterOutput.SubscribeIndex = index;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 break;
             case "sourceLevel":
             {
@@ -429,16 +427,16 @@ internal class SourceSelector
                 }
 
                 InputGains[channelLevel - 1].SubscribeIndex = index;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 break;
             }
             case "outputLevel":
                 OutputGain.SubscribeIndex = index;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 break;
             case "outputMute":
                 OutputMute.SubscribeIndex = index;
-                await Emulator.Reply($"+OK\r\n");
+                await Emulator.Reply("+OK\r\n");
                 break;
         }
     }

@@ -3,7 +3,6 @@ using Dorrorel_Core.Communication;
 using Dorrorel_Core.Functions;
 using Dorrorel_Core.Interfaces.Communications;
 using Newtonsoft.Json;
-using AldaNix;
 
 namespace AldaNix;
 
