@@ -7,13 +7,10 @@ namespace AldaNix
     /// </summary>
     internal class Mute
     {
-        #region Private backing attributes
         internal Mute(int channel)
         {
             Channel = channel;
         }
-
-        #endregion
 
         internal int Channel { get; private set; }
         internal bool IsMuted { get; set; }

@@ -11,8 +11,6 @@ namespace AldaNix
     /// </summary>
     internal class Router
     {
-        #region Private backing attributes
-
         internal Router(string instanceTag, int inputs, int outputs, TesiraEmulator emulator)
         {
             InstanceTag = instanceTag;
@@ -24,8 +22,6 @@ namespace AldaNix
                 RouterOutputs[i] = new RouterOutput();
             }
         }
-
-        #endregion
 
         /// <summary>
         /// Gets the emulator.

@@ -7,14 +7,11 @@ namespace AldaNix
     /// </summary>
     internal class State
     {
-        #region Private backing attributes
         internal State(int channel, String label)
         {
             Channel = channel;
             Label = label;
         }
-
-        #endregion
 
         internal int Channel { get; private set; }
         internal bool IsSet { get; set; }
